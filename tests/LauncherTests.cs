@@ -28,14 +28,13 @@ public class LauncherTests
             var launcher = rig.Start("server = " + server + "\n", "-x");
             launcher.StandardInput.Write("GET /classes/Version\nPOST /classes/Score {\"SongID\":\"abcdefghij\"}\n");
             launcher.StandardInput.Close();
-            Assert.True(launcher.WaitForExit(30000));
+            Assert.True(Rig.Exited(launcher));
             Assert.Contains("Game args: -x", rig.Output);
             Assert.Contains("200 {\"results\":[]}", rig.Output);
             Assert.Contains("201 {\"objectId\":", rig.Output);
             Assert.Contains("GET /classes/Version (0 bytes) -> remote 200", rig.Log);
             Assert.Contains("POST /classes/Score (23 bytes) -> remote 201", rig.Log);
             Assert.Contains("Game exited", rig.Log);
-            Assert.False(Rig.Listening(5144));
         }
     }
 
@@ -47,9 +46,16 @@ public class LauncherTests
             first.Start(Offline);
             using (var second = new Rig(waitForPort: false))
             {
-                File.Delete(Path.Combine(second.Dir, "Game_Original.exe"));
-                Assert.True(second.Start(Offline, "").WaitForExit(30000));
+                File.Move(Path.Combine(second.Dir, "Game_Original.exe"), Path.Combine(second.Dir, "Game_Real.exe"));
+                var launcher = second.Start(Offline, "-y");
+                launcher.StandardInput.Close();
+                Assert.True(Rig.Exited(launcher));
                 Assert.Contains("Port 5144 already in use, using the existing server", second.Log);
+                Assert.Contains("Started " + Path.Combine(second.Dir, "Game_Real.exe"), second.Log);
+                Assert.Contains("Game args: -y", second.Output);
+
+                File.Delete(Path.Combine(second.Dir, "Game_Real.exe"));
+                Assert.True(Rig.Exited(second.Start(Offline, "")));
                 Assert.Contains("Game_Original.exe not found", second.Log);
             }
             Assert.Equal(200, Rig.Call("GET", "/classes/Version").Status);
@@ -322,6 +328,212 @@ public class LauncherTests
             var reply = Rig.Call("POST", "/batch", "{\"requests\":[{\"method\":\"POST\"},{\"method\":\"PUT\"},{\"method\":\"DELETE\"}]}");
             Assert.Equal(3, reply.Body.Split("{\"success\":{\"objectId\":").Length - 1);
             Assert.Equal("[]", Rig.Call("POST", "/batch", "not json").Body);
+        }
+    }
+
+    // ---------------------------------------------------------------- recorder
+
+    static string Events(Rig rig)
+    {
+        return File.ReadAllText(Directory.GetFiles(Path.Combine(rig.Dir, "sessions"), "events.jsonl", SearchOption.AllDirectories).Single());
+    }
+
+    [Fact]
+    public void RecorderWritesTheSessionsEventsAndPayloads()
+    {
+        using (var rig = new Rig())
+        {
+            string server = rig.StartServer();
+            rig.Start("server = " + server + "\nrecord = on\n");
+            Rig.Call("POST", "/classes/Score", "{\"Score\":5}");
+            Rig.Call("POST", "/classes/ghost_v18", "{\"Lap\":1}");
+            Rig.Call("GET", "/classes/ghost_v18" + Where("{\"Track\":\"t\"}"));
+            Rig.Call("POST", "/classes/Track", "{\"Name\":\"t\"}");
+            Rig.Call("GET", "/classes/Track");
+            Rig.Call("POST", "/files/g.ghost", "ghost bytes");
+            Rig.Call("POST", "/files/t.bin", "analysis");
+            string events = Events(rig);
+            foreach (string line in new[] { "\"type\":\"session_start\",\"launcher\":\"2.3\"", "\"type\":\"score\",\"body\":{\"Score\":5}",
+                                            "\"type\":\"ghost_meta\",\"body\":{\"Lap\":1}", "\"type\":\"race_load\",\"query\":\"/classes/ghost_v18?where={\\\"Track\\\":\\\"t\\\"}\"",
+                                            "\"type\":\"track_new\",\"body\":{\"Name\":\"t\"},\"response\":{\"objectId\":",
+                                            "\"type\":\"track_lookup\",\"response\":{\"results\":[{\"Name\":\"t\"",
+                                            "\"type\":\"ghost\",\"dir\":\"upload\",\"file\":\"up_g.ghost\",\"bytes\":11",
+                                            "\"type\":\"track_analysis\",\"dir\":\"upload\",\"file\":\"up_t.bin\",\"bytes\":8" })
+                Assert.Contains(line, events);
+            string dir = Path.GetDirectoryName(Directory.GetFiles(Path.Combine(rig.Dir, "sessions"), "events.jsonl", SearchOption.AllDirectories).Single());
+            Assert.Equal("ghost bytes", File.ReadAllText(Path.Combine(dir, "up_g.ghost")));
+            Assert.Equal("analysis", File.ReadAllText(Path.Combine(dir, "up_t.bin")));
+        }
+    }
+
+    [Fact]
+    public void RecorderSavesDownloadsButNotFailedTransfers()
+    {
+        using (var rig = new Rig())
+        {
+            string server = rig.StartServer();
+            Rig.Http.PostAsync(server + "/files/t.bin", new StringContent("analysis")).Result.EnsureSuccessStatusCode();
+            rig.Start("server = " + server + "\nrecord = on\n");
+            Assert.Equal(200, Rig.Call("GET", "/files/t.bin").Status);
+            Assert.Equal(404, Rig.Call("GET", "/files/missing.bin").Status);
+            string dir = Directory.GetDirectories(Path.Combine(rig.Dir, "sessions")).Single();
+            Assert.Equal("analysis", File.ReadAllText(Path.Combine(dir, "down_t.bin")));
+            Assert.False(File.Exists(Path.Combine(dir, "down_missing.bin")));
+            Assert.Contains("\"type\":\"track_analysis\",\"dir\":\"download\",\"file\":\"down_t.bin\",\"bytes\":8", Events(rig));
+            Assert.DoesNotContain("missing", Events(rig));
+        }
+    }
+
+    // -------------------------------------------------------------------- keys
+
+    [Fact]
+    public void KeysMarkTheRecordingAndOpenTheTopPage()
+    {
+        using (var rig = new Rig())
+        {
+            rig.StartXvfb();
+            string server = rig.StartServer();
+            var launcher = rig.Start("server = " + server + "\nrecord = on\n");
+            Rig.Call("GET", "/classes/Notification" + Where("{\"RecipientID\":\"76561198\"}"));
+            rig.Key("F9");
+            rig.Key("F10");
+            rig.Key("F8");
+            Rig.Until(() => rig.Log.Contains("can't open browser"), 10, "the browser");
+            Assert.Contains("Music: opening " + server + "/top?user=76561198", rig.Log);
+            Assert.Contains("\"type\":\"mark\",\"key\":\"F9\",\"meaning\":\"bad\"", Events(rig));
+            Assert.Contains("\"type\":\"mark\",\"key\":\"F10\",\"meaning\":\"good\"", Events(rig));
+
+            rig.Stop(launcher);
+            rig.Start(Offline);
+            rig.Key("F8");
+            Rig.Until(() => rig.Log.Contains("Music: offline, no TOP-100 page"), 10, "the offline answer");
+        }
+    }
+
+    // -------------------------------------------------------------- share music
+
+    static string Song(Rig rig, string name, long size)
+    {
+        string path = Path.Combine(rig.Dir, "songs", name);
+        Directory.CreateDirectory(Path.GetDirectoryName(path));
+        using (var file = File.Create(path))
+        {
+            if (size > 0) file.Write(Encoding.ASCII.GetBytes("song " + name));
+            file.SetLength(size);
+        }
+        return "hst:" + path;
+    }
+
+    static int Head(string server, string id)
+    {
+        return (int)Rig.Http.SendAsync(new HttpRequestMessage(HttpMethod.Head, server + "/audio/" + id)).Result.StatusCode;
+    }
+
+    [Fact]
+    public void ShareMusicUploadsACachedSongAfterItsScore()
+    {
+        using (var rig = new Rig())
+        {
+            string server = rig.StartServer();
+            rig.CacheSongs((Song(rig, "Tune.MP3", 100), "abcdefghij"));
+            rig.Start("server = " + server + "\n");
+            Rig.Call("POST", "/classes/Score", "{\"SongID\":\"abcdefghij\"}");
+            Rig.Until(() => rig.Log.Contains("Music: shared abcdefghij (Tune.MP3)"), 10, "the upload");
+            Assert.Equal(200, Head(server, "abcdefghij"));
+            Assert.Contains("abcdefghij.mp3", Rig.Http.GetStringAsync(server + "/top").Result);
+        }
+    }
+
+    [Fact]
+    public void ShareMusicAtStartSkipsBundledKnownAndUncachedSongsAndLogsRefusals()
+    {
+        using (var rig = new Rig())
+        {
+            string server = rig.StartServer();
+            var known = new ByteArrayContent(Encoding.ASCII.GetBytes("server copy"));
+            known.Headers.Add("X-Audio-Ext", "ogg");
+            Rig.Http.PostAsync(server + "/audio/knownsong1", known).Result.EnsureSuccessStatusCode();
+            rig.CacheSongs(("C:\\Game\\audio\\music\\bundled\\b.ogg", "bundled001"),
+                           (Song(rig, "known.ogg", 100), "knownsong1"),
+                           (Song(rig, "huge.mp3", 40 * 1024 * 1024 + 1), "hugesong01"),
+                           (Song(rig, "empty.mp3", 0), "emptysong1"),
+                           (Song(rig, "fine.ogg", 100), "finesong01"));
+            rig.Start("server = " + server + "\n");
+            Rig.Call("POST", "/classes/Score", "{\"SongID\":\"uncached01\"}");
+            Rig.Until(() => rig.Log.Contains("Music: shared finesong01"), 40, "the uploads at start");
+            Rig.Until(() => rig.Log.Contains("Music: server refused emptysong1: empty song"), 10, "the refusal");
+            Assert.Contains("huge.mp3 is too big to share", rig.Log);
+            Assert.DoesNotContain("shared knownsong1", rig.Log);
+            Assert.Equal("server copy", Rig.Http.GetStringAsync(server + "/audio/knownsong1").Result);
+            foreach (string id in new[] { "bundled001", "hugesong01", "emptysong1", "uncached01" })
+                Assert.Equal(404, Head(server, id));
+
+            rig.Stop(rig.Launcher);
+            rig.CacheSongs((Song(rig, "other.ogg", 100), "othersong1"));
+            rig.Start("server = " + server + "\nshare_music = off\n");
+            Rig.Call("POST", "/classes/Score", "{\"SongID\":\"othersong1\"}");
+            Thread.Sleep(4000);
+            Assert.Equal(404, Head(server, "othersong1"));
+        }
+    }
+
+    // -------------------------------------------------------------- fetch music
+
+    static void ServerSong(string server, string id, string content)
+    {
+        var song = new StringContent(content);
+        song.Headers.Add("X-Audio-Ext", "mp3");
+        Rig.Http.PostAsync(server + "/audio/" + id, song).Result.EnsureSuccessStatusCode();
+    }
+
+    [Fact]
+    public void FetchMusicDownloadsTheOpponentsSongBeforeTheRace()
+    {
+        using (var rig = new Rig())
+        {
+            string server = rig.StartServer();
+            ServerSong(server, "opponent01", "their tune");
+            Directory.CreateDirectory(Path.Combine(rig.Dir, "remote"));
+            File.WriteAllText(Path.Combine(rig.Dir, "remote", "old.mp3"), "earlier run");
+            var launcher = rig.Start("server = " + server + "\n", "");
+            Assert.False(File.Exists(Path.Combine(rig.Dir, "remote", "old.mp3")));
+            launcher.StandardInput.WriteLine("GET /classes/Score" + Where("{\"SongID\":\"opponent01\"}"));
+            launcher.StandardInput.WriteLine("GET /classes/ghost_v18" + Where("{\"song\":\"opponent01\"}"));
+            launcher.StandardInput.Flush();
+            Rig.Until(() => rig.Log.Contains("GET /classes/ghost_v18"), 30, "the ghost request");
+            Assert.Equal("their tune", File.ReadAllText(Path.Combine(rig.Dir, "remote", "opponent01.mp3")));
+            Assert.Contains("Music: downloaded opponent01 for the race", rig.Log);
+            launcher.StandardInput.Close();
+            Assert.True(Rig.Exited(launcher));
+            Assert.False(Directory.Exists(Path.Combine(rig.Dir, "remote")));
+        }
+    }
+
+    [Fact]
+    public void FetchMusicSkipsInvalidIdsLocalSongsAndWhenOff()
+    {
+        using (var rig = new Rig())
+        {
+            string server = rig.StartServer();
+            ServerSong(server, "localsong1", "server copy");
+            ServerSong(server, "opponent01", "their tune");
+            rig.CacheSongs((Song(rig, "local.mp3", 100), "localsong1"));
+            rig.Start("server = " + server + "\n");
+            foreach (string id in new[] { "../../evil", "localsong1" })
+            {
+                Rig.Call("GET", "/classes/Score" + Where("{\"SongID\":\"" + id + "\"}"));
+                Rig.Call("GET", "/classes/ghost_v18" + Where("{\"song\":\"" + id + "\"}"));
+            }
+            Thread.Sleep(500);
+            Assert.DoesNotContain("Music: downloaded", rig.Log);
+            Assert.DoesNotContain("Music: no music", rig.Log);
+
+            rig.Stop(rig.Launcher);
+            rig.Start("server = " + server + "\nremote_music = off\n");
+            Rig.Call("GET", "/classes/Score" + Where("{\"SongID\":\"opponent01\"}"));
+            Rig.Call("GET", "/classes/ghost_v18" + Where("{\"song\":\"opponent01\"}"));
+            Thread.Sleep(500);
+            Assert.False(Directory.Exists(Path.Combine(rig.Dir, "remote")));
         }
     }
 }

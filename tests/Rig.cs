@@ -123,6 +123,14 @@ sealed class Rig : IDisposable
         return Launcher;
     }
 
+    /// <summary>Waits up to 30 s for the process to end, then for the rest of its output.</summary>
+    public static bool Exited(Process p)
+    {
+        if (!p.WaitForExit(30000)) return false;
+        p.WaitForExit();
+        return true;
+    }
+
     public void Stop(Process p)
     {
         try { p.Kill(true); } catch (InvalidOperationException) { }
