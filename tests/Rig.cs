@@ -93,7 +93,8 @@ sealed class Rig : IDisposable
 
     public void StartXvfb()
     {
-        int n = 40 + new Random().Next(50);
+        int n;
+        do n = 40 + new Random().Next(50); while (File.Exists("/tmp/.X11-unix/X" + n));
         Run("Xvfb", ":" + n + " -nolisten tcp");
         Until(() => File.Exists("/tmp/.X11-unix/X" + n), 20, "Xvfb");
         Display = ":" + n;
