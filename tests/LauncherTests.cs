@@ -197,7 +197,7 @@ public class LauncherTests
                                   + "5;note=x\r\n{\"b\":\r\n2\r\n2}\r\n0\r\n\r\n");
                 Assert.StartsWith("HTTP/1.1 201", Rig.ReadResponse(stream));
                 Rig.Write(stream, "POST /classes/Later HTTP/1.1\r\nExpect: 100-continue\r\nContent-Length: 7\r\n\r\n");
-                Assert.Equal("HTTP/1.1 100 Continue\r\n\r\n", Encoding.ASCII.GetString(ReadBytes(stream, 25)));
+                Assert.Equal("HTTP/1.1 100 Continue\r\n\r\n", Encoding.ASCII.GetString(Rig.ReadBytes(stream, 25)));
                 Rig.Write(stream, "{\"c\":3}");
                 Assert.StartsWith("HTTP/1.1 201", Rig.ReadResponse(stream));
                 Rig.Write(stream, "POST /classes/Foo HTTP/1.1\r\nX-HTTP-Method-Override: GET\r\nContent-Length: 0\r\n\r\n");
@@ -218,13 +218,6 @@ public class LauncherTests
             Assert.Contains("    body: {\"c\":3}", log);
             Assert.Contains("GET /classes/Foo (0 bytes) -> local 200", log);
         }
-    }
-
-    static byte[] ReadBytes(Stream stream, int count)
-    {
-        var data = new byte[count];
-        for (int read = 0; read < count; ) read += stream.Read(data, read, count - read);
-        return data;
     }
 
     // -------------------------------------------------------------- forwarding

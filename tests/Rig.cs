@@ -176,14 +176,19 @@ sealed class Rig : IDisposable
         }
         string text = Encoding.ASCII.GetString(head.ToArray());
         var m = System.Text.RegularExpressions.Regex.Match(text, "Content-Length: (\\d+)");
-        byte[] body = new byte[m.Success ? int.Parse(m.Groups[1].Value) : 0];
-        for (int read = 0; read < body.Length; )
+        return text + Encoding.UTF8.GetString(ReadBytes(stream, m.Success ? int.Parse(m.Groups[1].Value) : 0));
+    }
+
+    public static byte[] ReadBytes(Stream stream, int count)
+    {
+        var data = new byte[count];
+        for (int read = 0; read < count; )
         {
-            int n = stream.Read(body, read, body.Length - read);
-            if (n <= 0) throw new EndOfStreamException(text);
+            int n = stream.Read(data, read, count - read);
+            if (n <= 0) throw new EndOfStreamException();
             read += n;
         }
-        return text + Encoding.UTF8.GetString(body);
+        return data;
     }
 
     public static (int Status, string Body) Parse(string response)
