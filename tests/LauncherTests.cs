@@ -326,9 +326,14 @@ public class LauncherTests
 
     // ---------------------------------------------------------------- recorder
 
+    static string SessionDir(Rig rig)
+    {
+        return Directory.GetDirectories(Path.Combine(rig.Dir, "sessions")).Single();
+    }
+
     static string Events(Rig rig)
     {
-        return File.ReadAllText(Directory.GetFiles(Path.Combine(rig.Dir, "sessions"), "events.jsonl", SearchOption.AllDirectories).Single());
+        return File.ReadAllText(Path.Combine(SessionDir(rig), "events.jsonl"));
     }
 
     [Fact]
@@ -353,7 +358,7 @@ public class LauncherTests
                                             "\"type\":\"ghost\",\"dir\":\"upload\",\"file\":\"up_g.ghost\",\"bytes\":11",
                                             "\"type\":\"track_analysis\",\"dir\":\"upload\",\"file\":\"up_t.bin\",\"bytes\":8" })
                 Assert.Contains(line, events);
-            string dir = Path.GetDirectoryName(Directory.GetFiles(Path.Combine(rig.Dir, "sessions"), "events.jsonl", SearchOption.AllDirectories).Single());
+            string dir = SessionDir(rig);
             Assert.Equal("ghost bytes", File.ReadAllText(Path.Combine(dir, "up_g.ghost")));
             Assert.Equal("analysis", File.ReadAllText(Path.Combine(dir, "up_t.bin")));
         }
@@ -369,7 +374,7 @@ public class LauncherTests
             rig.Start("server = " + server + "\nrecord = on\n");
             Assert.Equal(200, Rig.Call("GET", "/files/t.bin").Status);
             Assert.Equal(404, Rig.Call("GET", "/files/missing.bin").Status);
-            string dir = Directory.GetDirectories(Path.Combine(rig.Dir, "sessions")).Single();
+            string dir = SessionDir(rig);
             Assert.Equal("analysis", File.ReadAllText(Path.Combine(dir, "down_t.bin")));
             Assert.False(File.Exists(Path.Combine(dir, "down_missing.bin")));
             Assert.Contains("\"type\":\"track_analysis\",\"dir\":\"download\",\"file\":\"down_t.bin\",\"bytes\":8", Events(rig));
