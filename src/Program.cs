@@ -434,8 +434,8 @@ class Program
     /// <summary>
     /// Serves one connection as a loop of requests: parse the request line and headers, read the
     /// body, try the remote server, fall back to Route, then record, log and reply. The loop
-    /// continues on the same connection until keepAlive is set, the peer closes, or a read or write
-    /// fails.
+    /// continues on the same connection until closeConnection is set, the peer closes, or a read or
+    /// write fails.
     /// </summary>
     static void HandleClient(TcpClient client)
     {
@@ -470,7 +470,7 @@ class Program
                 // When true, the reply says Connection: close and the socket is shut after it. It
                 // starts true for HTTP/1.0 requests and is also set by a Connection header
                 // containing close; otherwise the connection stays open for the next request.
-                bool keepAlive = parts.Length > 2 && parts[2] == "HTTP/1.0";
+                bool closeConnection = parts.Length > 2 && parts[2] == "HTTP/1.0";
                 string methodOverride = null;
                 string reqContentType = null;
                 var parseHeaders = new List<KeyValuePair<string, string>>();
@@ -490,7 +490,7 @@ class Program
                     if (key == "content-length") long.TryParse(value, out contentLength);
                     else if (key == "transfer-encoding" && value.ToLowerInvariant().Contains("chunked")) chunked = true;
                     else if (key == "expect" && value.ToLowerInvariant().Contains("100-continue")) expectContinue = true;
-                    else if (key == "connection" && value.ToLowerInvariant().Contains("close")) keepAlive = true;
+                    else if (key == "connection" && value.ToLowerInvariant().Contains("close")) closeConnection = true;
                     else if (key == "x-http-method-override") methodOverride = value.ToUpperInvariant();
                     else if (key == "content-type") reqContentType = value;
                     else if (key.StartsWith("x-parse-") && key != "x-parse-application-id" && !key.EndsWith("-key"))
@@ -524,17 +524,17 @@ class Program
                 // a response and reaches the game unchanged.
                 byte[] response = null;
                 string source = "remote";
-                int status2;
-                string respContentType2;
+                int status;
+                string respContentType;
 
                 if (UseRemote())
                 {
-                    response = Forward(method, url, reqContentType, parseHeaders, body, out status2, out respContentType2);
+                    response = Forward(method, url, reqContentType, parseHeaders, body, out status, out respContentType);
                 }
                 else
                 {
-                    status2 = 0;
-                    respContentType2 = null;
+                    status = 0;
+                    respContentType = null;
                 }
 
                 if (response == null)
@@ -542,22 +542,22 @@ class Program
                     source = "local";
                     // Local answers always carry JSON; Route sets the status, for example 201 for
                     // a POST.
-                    var jsonOut = Route(method, url, body, out status2);
+                    var jsonOut = Route(method, url, body, out status);
                     response = Encoding.UTF8.GetBytes(jsonOut);
-                    respContentType2 = "application/json; charset=utf-8";
+                    respContentType = "application/json; charset=utf-8";
                 }
                 // Recording and the Music hook see the final method, the request body and
                 // whichever response is returned, remote or local; a Music failure is only logged.
-                RecordTraffic(method, url, body, status2, response);
+                RecordTraffic(method, url, body, status, response);
                 try { Music.OnRequest(method, url, body, response); }
                 catch (Exception me) { Log("Music: " + me.Message); }
 
                 // Only JSON responses are logged as text; others appear as a byte count and
                 // content type, and each log line is cut to 300 characters.
-                string logResp = (respContentType2 != null && respContentType2.Contains("json"))
+                string logResp = (respContentType != null && respContentType.Contains("json"))
                     ? Encoding.UTF8.GetString(response)
-                    : "<" + response.Length + " bytes " + respContentType2 + ">";
-                Log(method + " " + url + " (" + body.Length + " bytes) -> " + source + " " + status2 + " " +
+                    : "<" + response.Length + " bytes " + respContentType + ">";
+                Log(method + " " + url + " (" + body.Length + " bytes) -> " + source + " " + status + " " +
                     (logResp.Length > 300 ? logResp.Substring(0, 300) + "..." : logResp));
                 // Request bodies up to 4 KiB are logged, except file transfers.
                 if (body.Length > 0 && body.Length <= 4096 && !url.Contains("/files/"))
@@ -567,10 +567,10 @@ class Program
 
                 // Content-Length always matches the byte array written after it, and a null
                 // content type is sent as application/octet-stream.
-                string headers = "HTTP/1.1 " + status2 + " " + StatusText(status2) + "\r\n" +
-                    "Content-Type: " + (respContentType2 ?? "application/octet-stream") + "\r\n" +
+                string headers = "HTTP/1.1 " + status + " " + StatusText(status) + "\r\n" +
+                    "Content-Type: " + (respContentType ?? "application/octet-stream") + "\r\n" +
                     "Content-Length: " + response.Length + "\r\n" +
-                    "Connection: " + (keepAlive ? "close" : "keep-alive") + "\r\n\r\n";
+                    "Connection: " + (closeConnection ? "close" : "keep-alive") + "\r\n\r\n";
                 byte[] headerBytes = Encoding.ASCII.GetBytes(headers);
                 try
                 {
@@ -582,7 +582,7 @@ class Program
 
                 // Shutting down the send side before disposal lets the client read the full reply
                 // and then see end of stream.
-                if (keepAlive)
+                if (closeConnection)
                 {
                     try { client.Client.Shutdown(SocketShutdown.Send); } catch { }
                     return;
