@@ -217,10 +217,10 @@ class Program
         if (sessionDir == null) return;
         try
         {
-            // The query string is dropped and cls is the last path segment; for example
-            // /files/abc.ghost?x=1 gives path /files/abc.ghost and cls abc.ghost.
+            // The query string is dropped and fileName is the last path segment; for example
+            // /files/abc.ghost?x=1 gives path /files/abc.ghost and fileName abc.ghost.
             string path = url.Split('?')[0];
-            string cls = path.Substring(path.LastIndexOf('/') + 1);
+            string fileName = path.Substring(path.LastIndexOf('/') + 1);
 
             // track files: body = what the game requests, response = the file itself
             if (path.StartsWith("/files/"))
@@ -230,11 +230,11 @@ class Program
                 bool up = method == "POST" || method == "PUT";
                 byte[] data = up ? reqBody : resp;
                 // Failed transfers and file types other than .bin and .ghost are not recorded.
-                if (status >= 400 || !(cls.EndsWith(".bin") || cls.EndsWith(".ghost"))) return;
-                string kind = cls.EndsWith(".bin") ? "track_analysis" : "ghost";
+                if (status >= 400 || !(fileName.EndsWith(".bin") || fileName.EndsWith(".ghost"))) return;
+                string kind = fileName.EndsWith(".bin") ? "track_analysis" : "ghost";
                 // For example a GET of /files/abc.bin is saved as down_abc.bin and logged as
                 // track_analysis with dir download.
-                string saved = RecFile((up ? "up_" : "down_") + cls, data);
+                string saved = RecFile((up ? "up_" : "down_") + fileName, data);
                 Rec(kind, "\"dir\":\"" + (up ? "upload" : "download") + "\","
                         + "\"file\":" + JsonStr(saved) + ",\"bytes\":" + data.Length);
                 return;
@@ -243,21 +243,21 @@ class Program
             if (!path.StartsWith("/classes/")) return;
             string rest = path.Substring("/classes/".Length);
             // Only the class name matters, so /classes/Track/abc is dispatched as Track.
-            string cls2 = rest.Split('/')[0];
+            string className = rest.Split('/')[0];
 
             // Score, ghost and track bodies are pasted in as raw JSON values rather than quoted
             // strings. A ghost GET counts as a race load, and its query is kept unescaped as a
             // string. Track lookups are recorded only when the response is under 64 KiB.
-            if (cls2 == "Score" && method == "POST")
+            if (className == "Score" && method == "POST")
                 Rec("score", "\"body\":" + Encoding.UTF8.GetString(reqBody));
-            else if (cls2 == "ghost_v18" && method == "POST")
+            else if (className == "ghost_v18" && method == "POST")
                 Rec("ghost_meta", "\"body\":" + Encoding.UTF8.GetString(reqBody));
-            else if (cls2 == "ghost_v18" && method == "GET")
+            else if (className == "ghost_v18" && method == "GET")
                 Rec("race_load", "\"query\":" + JsonStr(Uri.UnescapeDataString(url)));
-            else if (cls2 == "Track" && method == "POST")
+            else if (className == "Track" && method == "POST")
                 Rec("track_new", "\"body\":" + Encoding.UTF8.GetString(reqBody) + ","
                                  + "\"response\":" + Encoding.UTF8.GetString(resp));
-            else if (cls2 == "Track" && method == "GET" && resp.Length < 64 * 1024)
+            else if (className == "Track" && method == "GET" && resp.Length < 64 * 1024)
                 Rec("track_lookup", "\"response\":" + Encoding.UTF8.GetString(resp));
         }
         catch (Exception ex) { Log("Recorder error: " + ex.Message); }
@@ -740,10 +740,10 @@ class Program
                         // bytes.
                         var text = Encoding.UTF8.GetString(data);
                         bool changed = false;
-                        foreach (var s2 in servers)
-                            if (text.Contains(s2 + "/files/"))
+                        foreach (var listed in servers)
+                            if (text.Contains(listed + "/files/"))
                             {
-                                text = text.Replace(s2 + "/files/", LocalUrl + "/files/");
+                                text = text.Replace(listed + "/files/", LocalUrl + "/files/");
                                 changed = true;
                             }
                         if (changed) data = Encoding.UTF8.GetBytes(text);
