@@ -259,7 +259,7 @@ internal static class Music
             fs.CopyTo(rs);
         try
         {
-            using (HttpWebResponse resp = (HttpWebResponse)req.GetResponse())
+            using (req.GetResponse())
                 log("Music: shared " + id + " (" + Path.GetFileName(file) + ")");
         }
         catch (WebException e)

@@ -90,7 +90,7 @@ class Program
     /// Win32 key state query used by the recorder's hotkey thread; it reads the global keyboard
     /// state, so marks work while the game has focus.
     /// </summary>
-    [System.Runtime.InteropServices.DllImport("user32.dll")]
+    [DllImport("user32.dll")]
     static extern short GetAsyncKeyState(int vKey);
 
     // ---------------------------------------------------------- session recorder
@@ -420,8 +420,7 @@ class Program
             if (!long.TryParse(line.Trim(), System.Globalization.NumberStyles.HexNumber, null, out size)) break;
             if (size == 0)
             {
-                string trailer;
-                while (!string.IsNullOrEmpty(trailer = ReadLine(stream))) { }
+                while (!string.IsNullOrEmpty(ReadLine(stream))) { }
                 break;
             }
             byte[] chunk = ReadExactly(stream, size);
@@ -805,7 +804,7 @@ class Program
         // Duplicates are removed keeping first occurrences, so the order the user gave decides
         // which server is tried first.
         var unique = new List<string>();
-        foreach (var s in list) { var x = s; if (!unique.Contains(x)) unique.Add(x); }
+        foreach (var s in list) if (!unique.Contains(s)) unique.Add(s);
         servers = unique.ToArray();
         // The first entry is the default until ProbeRemote picks a server that answers.
         remoteUrl = servers.Length > 0 ? servers[0] : null;
@@ -827,13 +826,12 @@ class Program
         var done = new ManualResetEvent(false);
         foreach (var server in servers)
         {
-            string s = server;
             ThreadPool.QueueUserWorkItem(delegate(object _)
             {
                 bool ok = false;
                 try
                 {
-                    var req = (HttpWebRequest)WebRequest.Create(s + "/health");
+                    var req = (HttpWebRequest)WebRequest.Create(server + "/health");
                     req.Timeout = 3000;
                     req.ReadWriteTimeout = 3000;
                     using (var resp = (HttpWebResponse)req.GetResponse())
@@ -842,7 +840,7 @@ class Program
                 catch { }
                 lock (gate)
                 {
-                    if (ok && winner == null) winner = s;
+                    if (ok && winner == null) winner = server;
                     if (ok || --pending == 0) done.Set();
                 }
             });
