@@ -765,7 +765,7 @@ class Program
     /// </summary>
     static void LoadConfig(string baseDir)
     {
-        string cfg = "auto";
+        string serverSetting = "auto";
         string cfgPath = Path.Combine(baseDir, "riffracer.cfg");
         try
         {
@@ -778,7 +778,7 @@ class Program
                     if (line.StartsWith("#") || eq <= 0) continue;
                     string key = line.Substring(0, eq).Trim().ToLowerInvariant();
                     string val = line.Substring(eq + 1).Trim();
-                    if (key == "server") cfg = val;
+                    if (key == "server") serverSetting = val;
                     else if (key == "record") recordEnabled = val.Equals("on", StringComparison.OrdinalIgnoreCase) || val == "1";
                     else Music.Configure(key, val);
                 }
@@ -792,7 +792,7 @@ class Program
         // everything and stops, so nothing after it counts. For example, the second default
         // followed by auto gives that server, the first default, then the second default again,
         // which the next step reduces to two entries.
-        foreach (string raw in cfg.Split(new[] { ',', ';', ' ' }, StringSplitOptions.RemoveEmptyEntries))
+        foreach (string raw in serverSetting.Split(new[] { ',', ';', ' ' }, StringSplitOptions.RemoveEmptyEntries))
         {
             string s = raw.Trim().TrimEnd('/');
             if (s.Equals("auto", StringComparison.OrdinalIgnoreCase) || s == DefaultServers[0])
